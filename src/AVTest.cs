@@ -173,9 +173,9 @@ public class AVTest : MonoBehaviour
         // Listen for keyboard events
         if (Input.GetKeyDown("tab")) 
         {
-            // Three Tab presses within one window turn on accessibility. TimeSpan.Seconds is only
-            // the seconds part, so a gap of 1 minute 2 seconds reads as 2 and still counts.
-            if ((DateTime.UtcNow - lastTab).Seconds < 6 ) 
+            // Three Tab presses within one 6-second window, counted from the first, turn on
+            // accessibility. The whole gap counts, so presses a minute apart start a new window.
+            if ((DateTime.UtcNow - lastTab).TotalSeconds < 6 ) 
             {
                 tabCount ++;
                 // This fires exactly on the third press; more presses in the same window do not
@@ -363,6 +363,7 @@ public class AVTest : MonoBehaviour
         CanvasGroupVisible(page2, false);
         CanvasGroupVisible(page3, false);
         CanvasGroupVisible(gameplayScreen, true);
+        StartCoroutine(SetFocusToHoldToTalkButton());
 
         // The session id is kept in PlayerPrefs, so the conversation carries on across launches. A
         // new GUID is made only when none has been stored.
