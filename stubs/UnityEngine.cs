@@ -230,6 +230,8 @@ namespace UnityEngine
         static readonly Stopwatch clock = Stopwatch.StartNew();
         static readonly MainThreadContext context = new MainThreadContext();
         static List<Routine> routines = new List<Routine>();
+        // Start and Update of each script type, found once.
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static int frame;
         static HashSet<string> keysPressed = new HashSet<string>(), keysReleased = new HashSet<string>();
         internal static HashSet<string> keysDown = new HashSet<string>(), keysUp = new HashSet<string>();
@@ -341,7 +343,11 @@ namespace UnityEngine
 
         static void Call(MonoBehaviour behaviour, string method)
         {
-            MethodInfo found = behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            if (!messages.TryGetValue((behaviour.GetType(), method), out MethodInfo found))
+            {
+                found = behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+                messages[(behaviour.GetType(), method)] = found;
+            }
             if (found != null)
             {
                 Guard(() => found.Invoke(behaviour, null));
