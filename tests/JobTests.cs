@@ -155,27 +155,26 @@ public class JobTests : SceneFixture
         host.Do("click Page1TextOnly");
         host.Do("type hello");
         WaitUntil(() => ChatLines().Length == 2);
-        Text[] lines() => UnityEngine.Object.FindObjectsOfType<Text>().Where(text => text.name == "TextObject(Clone)").ToArray();
-        int size = lines()[0].fontSize;
+        int size = ChatTexts()[0].fontSize;
 
         host.Do("click SettingsButton");
         Assert.True(Shown("SettingsScreen"));
         Dropdown fonts = Find<Dropdown>("FontDropdown");
-        Assert.Equal(lines()[0].font.name, fonts.options[fonts.value].text);
+        Assert.Equal(ChatTexts()[0].font.name, fonts.options[fonts.value].text);
         host.Do("click LargerTextButton");
-        Assert.All(lines(), line => Assert.True(line.fontSize > size));
+        Assert.All(ChatTexts(), line => Assert.True(line.fontSize > size));
         host.Do("click SmallerTextButton");
         host.Do("click SmallerTextButton");
-        Assert.All(lines(), line => Assert.True(line.fontSize < size));
+        Assert.All(ChatTexts(), line => Assert.True(line.fontSize < size));
         host.Do("choose 1");
-        Assert.All(lines(), line => Assert.Equal(fonts.options[1].text, line.font.name));
+        Assert.All(ChatTexts(), line => Assert.Equal(fonts.options[1].text, line.font.name));
         host.Do("click HideSettingsButton");
         Assert.False(Shown("SettingsScreen"));
 
         WaitUntil(() => Find<InputField>("ChatBox").interactable);
         host.Do("type again");
         WaitUntil(() => ChatLines().Length == 4);
-        Assert.All(lines(), line => Assert.Equal((fonts.options[1].text, size - 2), (line.font.name, line.fontSize)));
+        Assert.All(ChatTexts(), line => Assert.Equal((fonts.options[1].text, size - 2), (line.font.name, line.fontSize)));
     }
 
     [Fact]

@@ -48,9 +48,14 @@ public abstract class SceneFixture : IDisposable
         return GameObject.Find(name) != null;
     }
 
+    protected static Text[] ChatTexts()
+    {
+        return UnityEngine.Object.FindObjectsOfType<Text>().Where(text => text.name == "TextObject(Clone)").ToArray();
+    }
+
     protected static string[] ChatLines()
     {
-        return UnityEngine.Object.FindObjectsOfType<Text>().Where(text => text.name == "TextObject(Clone)").Select(text => text.text).ToArray();
+        return ChatTexts().Select(text => text.text).ToArray();
     }
 
     protected void WaitUntil(Func<bool> done, double seconds = 5)
