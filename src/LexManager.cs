@@ -89,7 +89,7 @@ public class LexManager : MonoBehaviour
             stopAudio?.Invoke(this, new EventArgs());
             RegionEndpoint regionEndpoint = RegionEndpoint.GetBySystemName("us-east-1");
 
-            var client = new AmazonLexRuntimeV2Client(new CognitoAWSCredentials("YOUR_COGNITO_IDENTITY_POOL_ID", regionEndpoint), regionEndpoint);
+            using var client = new AmazonLexRuntimeV2Client(new CognitoAWSCredentials("YOUR_COGNITO_IDENTITY_POOL_ID", regionEndpoint), regionEndpoint);
             string platform = Enum.GetName(typeof(RuntimePlatform), Application.platform);
             // Text requests are tagged in the platform attribute, so the bot can tell them apart
             // from speech.
@@ -123,7 +123,7 @@ public class LexManager : MonoBehaviour
             // TaskCanceledException.
             cancelSource.CancelAfter(25000);
             var response = await client.RecognizeUtteranceAsync(request, cancelToken);
-            var responseStream = response.AudioStream;
+            using var responseStream = response.AudioStream;
             
             MemoryStream memStream = new MemoryStream();
             response.AudioStream.CopyTo(memStream);

@@ -136,7 +136,7 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
                 } else {
                     Debug.Log("Hold to talk: Start");
                     OnPointerDown(null);
-                    accessibilityButtonWasdown = true;
+                    accessibilityButtonWasdown = holdToTalkEngaged;
                 }
             }
         }
@@ -235,8 +235,9 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     public async void OnPointerUp(PointerEventData pointerEventData) {
 
         // Also returns when a recording is still being processed, so a second release can't stop
-        // or hand off twice.
-        if (!button.interactable) {
+        // or hand off twice, and when the press was ignored, so no recording is stopped that never
+        // started.
+        if (!button.interactable || !holdToTalkEngaged) {
             Debug.Log("OnPointerUp: Not interactable");
             return;
         }
@@ -348,7 +349,8 @@ public static class SavWav {
         /// </summary>
         private NAudio.Wave.WaveFormat format;
         /// <summary>
-        /// Read walks from startOfSamplesIndex up to endOfSamplesIndex, which is exclusive here.
+        /// Read walks from startOfSamplesIndex up to and including the end index passed in, which
+        /// is kept one past it, in endOfSamplesIndex.
         /// </summary>
         private int position = -1;
         private int startOfSamplesIndex = -1;
@@ -357,10 +359,10 @@ public static class SavWav {
         public SampleProvider(float[] buffer, int bufferSampleRate, int channelCount, int startOfSamplesIndex, int endOfSamplesIndex) {
             this.position = startOfSamplesIndex;
             this.startOfSamplesIndex = startOfSamplesIndex;
-            this.endOfSamplesIndex = endOfSamplesIndex;
+            this.endOfSamplesIndex = endOfSamplesIndex + 1;
             this.buffer = buffer;
             short blockAlign = (short)(4 * channelCount);
-            this.format = NAudio.Wave.WaveFormat.CreateCustomFormat(NAudio.Wave.WaveFormatEncoding.Pcm, 
+            this.format = NAudio.Wave.WaveFormat.CreateCustomFormat(NAudio.Wave.WaveFormatEncoding.IeeeFloat, 
                                                                     bufferSampleRate, 
                                                                     (short)channelCount, 
                                                                     bufferSampleRate * blockAlign, 
@@ -582,9 +584,9 @@ public static class SavWav {
             if (buffer[j] < minFloatValue) {
                 minFloatValue = buffer[j];
             }
-            // The cast drops the fraction, so 0.5 gives 16383. Values above 1 give a wrong result
-            // when cast to short.
-            short shortIntFromFloat = (short)(buffer[j] * RescaleFactor);
+            // The cast drops the fraction, so 0.5 gives 16383. Values beyond 1 are clipped first, so
+            // the cast can't wrap.
+            short shortIntFromFloat = (short)(Math.Clamp(buffer[j], -1f, 1f) * RescaleFactor);
             if (shortIntFromFloat > maxShortValue) {
                 maxShortValue = shortIntFromFloat;
             }

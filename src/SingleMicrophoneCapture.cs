@@ -96,7 +96,12 @@ public class SingleMicrophoneCapture {
             position = audioClip.samples;
         }
 
-        var soundData = new float[position * audioClip.channels];
+        // Only the recorded part after the skipped start below is read; a shorter press is read whole.
+        int skipSamples = (int)((float)audioClip.frequency * 0.1);
+        if (position <= skipSamples) {
+            skipSamples = 0;
+        }
+        var soundData = new float[(position - skipSamples) * audioClip.channels];
 
         var recordingData = new RecordingData();
         recordingData.channelCount = audioClip.channels;
@@ -104,7 +109,7 @@ public class SingleMicrophoneCapture {
         recordingData.frequency = audioClip.frequency;
         // Skip first 0.1 second of recording to avoid Mic popping sound
         // https://forum.unity.com/threads/microphone-popping.546688/
-        audioClip.GetData(recordingData.samples, (int)((float)audioClip.frequency * 0.1));
+        audioClip.GetData(recordingData.samples, skipSamples);
         return recordingData;
     }
 }

@@ -56,7 +56,7 @@ namespace Amazon.LexRuntimeV2
     /// seconds of sound, or is empty when every sample is 0. It answers "You said: " and the
     /// transcript, with a tone as long as reading the answer takes.
     /// </summary>
-    public class AmazonLexRuntimeV2Client
+    public class AmazonLexRuntimeV2Client : IDisposable
     {
         const int ReplyRate = 16000;
         const double CharactersReadPerSecond = 15;
@@ -106,6 +106,11 @@ namespace Amazon.LexRuntimeV2
                 Messages = Zip(JsonConvert.SerializeObject(new[] { new { content = message, contentType = "PlainText" } })),
                 AudioStream = new MemoryStream(Tone(message.Length / CharactersReadPerSecond))
             };
+        }
+
+        /// <summary>Disposable like the real client; this one holds no connection.</summary>
+        public void Dispose()
+        {
         }
 
         static string Zip(string json)

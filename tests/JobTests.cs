@@ -123,7 +123,12 @@ public class JobTests : SceneFixture
         host.Do("wait 0.8");
         host.Do("up GamePlayButton");
         Assert.Equal(("thinking...", "Thinking"), (buttonText.text, buttonImage.sprite.name));
+        // A press while it thinks is ignored, and so is its release later: nothing more is sent.
+        host.Do("down GamePlayButton");
         WaitUntil(() => ChatLines().Length == 2 && buttonText.text == "Hold to Talk");
+        host.Do("up GamePlayButton");
+        host.Do("wait 1");
+        Assert.Equal(2, ChatLines().Length);
         Assert.Equal("Waiting", buttonImage.sprite.name);
         Assert.Matches(@"^0\.\d seconds of sound\n$", ChatLines()[0]);
         Assert.Equal("You said: " + ChatLines()[0].TrimEnd('\n'), ChatLines()[1]);
