@@ -28,10 +28,10 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     /// </summary>
     private bool interactionInProgress = false;
 
-    // This bit rate provides the correct <bufferSampleRate> that the
-    // Lex client needs to set. If it's changed, the Lex client needs
-    // to be correspondingly updated, via SetSamplingRate().
-    private int finalBitRate = 16000; //Optimal bit rate for amazon lex
+    // This sample rate, in Hz, is the rate the recording is converted to
+    // and the one the mime type tells the Lex client. If it's changed, the
+    // mime type follows it, in the constructor.
+    private int finalSampleRate = 16000; //Optimal sample rate for amazon lex
 
     private LexManager lexManager;
 
@@ -48,24 +48,24 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     public event EventHandler stopAudio;
     public event EventHandler<RecordingInfo> recordingCaptured;
 
-    private AudioSource startRecording;
-    private AudioSource stopRecording;
+    private AudioSource startRecordingAudio;
+    private AudioSource stopRecordingAudio;
 
     private ButtonState currentButtonState;
 
 	private string mimeType;
 
 	/// <summary>
-	/// The mime type follows finalBitRate, so both must change together or the service is told a
+	/// The mime type follows finalSampleRate, so both must change together or the service is told a
 	/// rate that doesn't match the stream.
 	/// </summary>
 	public RecordButton() {
-        if (finalBitRate == 16000) {
+        if (finalSampleRate == 16000) {
             this.mimeType = "audio/x-l16; sample-rate=16000";
-        } else if (finalBitRate == 8000) {
+        } else if (finalSampleRate == 8000) {
             this.mimeType = "audio/lpcm; sample-rate=8000; sample-size-bits=16; channel-count=1; is-big-endian=false";
         } else {
-            this.mimeType = "audio/x-l16; sample-rate=" + finalBitRate;
+            this.mimeType = "audio/x-l16; sample-rate=" + finalSampleRate;
         }
 	}
 
@@ -102,8 +102,8 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
         this.button = GetComponent<Button>();
         this.textComponent = GetComponentInChildren<Text>();
 
-        startRecording = transform.Find("StartAudio").GetComponent<AudioSource>();
-        stopRecording = transform.Find("EndAudio").GetComponent<AudioSource>();
+        startRecordingAudio = transform.Find("StartAudio").GetComponent<AudioSource>();
+        stopRecordingAudio = transform.Find("EndAudio").GetComponent<AudioSource>();
 
         var accessibilityLabel = GetComponent<UAP_BaseElement>();
         if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.WindowsPlayer) {
@@ -205,7 +205,7 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
 			StartCoroutine(SuspendFor(0.3f));
 			if (holdToTalkEngaged) {
                 avTest.capture.StartRecording();
-                startRecording.Play();
+                startRecordingAudio.Play();
             } else {
                 Debug.Log("Button not down, aborting recording");
 			}
@@ -251,7 +251,7 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
         // The capture is stopped before the stop sound plays, so the cue isn't recorded.
         RecordingData recordingData = avTest.capture.StopRecording();
 
-        stopRecording.Play();
+        stopRecordingAudio.Play();
 
         if (recordingData != null) {
 
@@ -263,7 +263,7 @@ public class RecordButton: MonoBehaviour, IPointerDownHandler, IPointerUpHandler
                 // Use an async thread to perform the SavWav.GetStream()
                 var wavStreamInfo = await Task.Run(() => { 
                     return SavWav.GetStream(recordingData.samples, recordingData.channelCount, 
-                                            recordingData.frequency, finalBitRate, true);
+                                            recordingData.frequency, finalSampleRate, true);
                 });
 
                 recordingCaptured?.Invoke(this, new RecordingInfo(this.mimeType, wavStreamInfo.wavStream, wavStreamInfo.maxAbsFloatValue));
@@ -319,7 +319,7 @@ public static class SavWav {
         public ushort blockAlign;    //  2 bytes (16 bit integer), Block Align = NumChannels * BitsPerSample/8
         public ushort bitsPerSample; //  2 bytes (16 bit integer), Bits Per Sample 8bit = 8, 16bit = 16
         public string data;          //  4 bytes, The literal letters "data", indicating the start of the data chunk of the file.
-        public uint sampleCount;     //  4 bytes (32 bit integer), number of samples in data
+        public uint subChunk2;       //  4 bytes (32 bit integer), The size of the data in bytes, after this number.
 
         public WavHeader() {}
     };
@@ -609,9 +609,9 @@ public static class SavWav {
 
         // The peak is the larger of |min| and max, so a loud negative swing counts as loud; e.g.
         // min -0.8 and max 0.3 give 0.8.
-        float absMaxFloat = Math.Abs(minFloatValue);
-        if (absMaxFloat > maxFloatValue) {
-            maxAbsFloatValue = absMaxFloat;
+        float absMinFloat = Math.Abs(minFloatValue);
+        if (absMinFloat > maxFloatValue) {
+            maxAbsFloatValue = absMinFloat;
         } else {
             maxAbsFloatValue = maxFloatValue;
         }
@@ -674,55 +674,55 @@ public static class SavWav {
     /// size is samples * 2, which matches 16-bit data only when samples counts every interleaved
     /// value.
     /// </summary>
-    private static void WriteHeader(byte[] stream, uint channelsIn, uint frequency, uint length, uint samples) {
+    private static void WriteHeader(byte[] wavBytes, uint channelsIn, uint frequency, uint length, uint samples) {
 
         uint sampleRate = frequency;
         ushort channels = (ushort)channelsIn;
         uint offset = 0;
 
         byte[] riff = System.Text.Encoding.UTF8.GetBytes("RIFF");
-        AddDataToBuffer(stream, ref offset, riff);
+        AddDataToBuffer(wavBytes, ref offset, riff);
 
         byte[] chunkSize = BitConverter.GetBytes(length - 8);
-        AddDataToBuffer(stream, ref offset, chunkSize);
+        AddDataToBuffer(wavBytes, ref offset, chunkSize);
 
         byte[] wave = System.Text.Encoding.UTF8.GetBytes("WAVE");
-        AddDataToBuffer(stream, ref offset, wave);
+        AddDataToBuffer(wavBytes, ref offset, wave);
 
         byte[] fmt = System.Text.Encoding.UTF8.GetBytes("fmt ");
-        AddDataToBuffer(stream, ref offset, fmt);
+        AddDataToBuffer(wavBytes, ref offset, fmt);
 
         byte[] subChunk1 = BitConverter.GetBytes((uint)16);
-        AddDataToBuffer(stream, ref offset, subChunk1);
+        AddDataToBuffer(wavBytes, ref offset, subChunk1);
 
         byte[] audioFormat = BitConverter.GetBytes((ushort)1);
-        AddDataToBuffer(stream, ref offset, audioFormat);
+        AddDataToBuffer(wavBytes, ref offset, audioFormat);
 
         byte[] numChannels = BitConverter.GetBytes(channels);
-        AddDataToBuffer(stream, ref offset, numChannels);
+        AddDataToBuffer(wavBytes, ref offset, numChannels);
 
         byte[] sampleRateInHz = BitConverter.GetBytes(sampleRate);
-        AddDataToBuffer(stream, ref offset, sampleRateInHz);
+        AddDataToBuffer(wavBytes, ref offset, sampleRateInHz);
 
         // For example, 16000 Hz mono at 2 bytes per sample gives 32000 bytes per second.
         byte[] byteRate = BitConverter.GetBytes(sampleRate * channels * 2); // sampleRate * bytesPerSample * number of channels
-        AddDataToBuffer(stream, ref offset, byteRate);
+        AddDataToBuffer(wavBytes, ref offset, byteRate);
 
         ushort blockAlign = (ushort) (channels * 2);
-        AddDataToBuffer(stream, ref offset, BitConverter.GetBytes(blockAlign));
+        AddDataToBuffer(wavBytes, ref offset, BitConverter.GetBytes(blockAlign));
 
         ushort bps = (ushort)16;
         byte[] bitsPerSample = BitConverter.GetBytes(bps);
-        AddDataToBuffer(stream, ref offset, bitsPerSample);
+        AddDataToBuffer(wavBytes, ref offset, bitsPerSample);
 
         byte[] datastring = System.Text.Encoding.UTF8.GetBytes("data");
-        AddDataToBuffer(stream, ref offset, datastring);
+        AddDataToBuffer(wavBytes, ref offset, datastring);
 
         byte[] subChunk2 = BitConverter.GetBytes(samples * 2);
-        AddDataToBuffer(stream, ref offset, subChunk2);
+        AddDataToBuffer(wavBytes, ref offset, subChunk2);
 
         // Check header data
-        ReadWavHeader(stream);
+        ReadWavHeader(wavBytes);
         return;
     }
 
@@ -769,7 +769,7 @@ public static class SavWav {
         wavHeader.blockAlign = ReadUInt16FromBuffer(rawWavBytes, ref offset);
         wavHeader.bitsPerSample = ReadUInt16FromBuffer(rawWavBytes, ref offset);
         wavHeader.data = ReadUtf8FromBuffer(rawWavBytes, ref offset, 4);
-        wavHeader.sampleCount = ReadUInt32FromBuffer(rawWavBytes, ref offset);
+        wavHeader.subChunk2 = ReadUInt32FromBuffer(rawWavBytes, ref offset);
 
         return wavHeader;
     }
@@ -778,7 +778,7 @@ public static class SavWav {
     public static void PlayWavAudio(AudioSource playAudioSource, byte[] wavBytes) {
         WavHeader wavHeader = ReadWavHeader(wavBytes);
 
-        Debug.Log("PlayWavAudio: Frequency: " + wavHeader.sampleRateInHz + " sampleCount: " + wavHeader.sampleCount);
+        Debug.Log("PlayWavAudio: Frequency: " + wavHeader.sampleRateInHz + " subChunk2: " + wavHeader.subChunk2);
 
         float[] floatArray = ByteArrayToFloatArray(wavBytes, HeaderSize);
 
