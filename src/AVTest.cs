@@ -380,10 +380,9 @@ public class AVTest : MonoBehaviour
     public IEnumerator SetFocusToHoldToTalkButton()
     {
         // Coroutine needed to ensure focus is set properly after screen transition
-        int frames = 1;
         // Waits one frame so the gameplay screen is active before the screen reader selects the
         // button.
-        yield return WaitFor.Frames(frames);
+        yield return WaitFor.Frames(1);
         gamePlayButton.GetComponent<UAP_BaseElement>().SelectItem(false);
     }
 

@@ -108,8 +108,7 @@ public class LexManager : MonoBehaviour
             };
 
             if (inputText  != "") {
-                MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(inputText));
-                request.InputStream = stream;
+                request.InputStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(inputText));
                 request.RequestContentType = "text/plain; charset=utf-8";
             } else {
                 request.InputStream = inputStream;
@@ -118,11 +117,10 @@ public class LexManager : MonoBehaviour
 
             // wait only so many seconds for response
             var cancelSource = new CancellationTokenSource();
-            var cancelToken = cancelSource.Token;
             // The Lex call is cancelled after 25 seconds, and that shows up as
             // TaskCanceledException.
             cancelSource.CancelAfter(25000);
-            var response = await client.RecognizeUtteranceAsync(request, cancelToken);
+            var response = await client.RecognizeUtteranceAsync(request, cancelSource.Token);
             using var responseStream = response.AudioStream;
             
             MemoryStream memStream = new MemoryStream();

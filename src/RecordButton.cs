@@ -674,9 +674,8 @@ public static class SavWav {
     /// size is samples * 2, which matches 16-bit data only when samples counts every interleaved
     /// value.
     /// </summary>
-    private static void WriteHeader(byte[] wavBytes, uint channelsIn, uint frequency, uint length, uint samples) {
+    private static void WriteHeader(byte[] wavBytes, uint channelsIn, uint sampleRate, uint length, uint samples) {
 
-        uint sampleRate = frequency;
         ushort channels = (ushort)channelsIn;
         uint offset = 0;
 
@@ -711,7 +710,7 @@ public static class SavWav {
         ushort blockAlign = (ushort) (channels * 2);
         AddDataToBuffer(wavBytes, ref offset, BitConverter.GetBytes(blockAlign));
 
-        ushort bps = (ushort)16;
+        ushort bps = 16;
         byte[] bitsPerSample = BitConverter.GetBytes(bps);
         AddDataToBuffer(wavBytes, ref offset, bitsPerSample);
 
@@ -783,7 +782,7 @@ public static class SavWav {
         float[] floatArray = ByteArrayToFloatArray(wavBytes, HeaderSize);
 
         // Load float[] into an AudioClip
-        AudioClip audioClip = AudioClip.Create("testSound", floatArray.Length, (int)wavHeader.numChannels, (int)wavHeader.sampleRateInHz,false);
+        AudioClip audioClip = AudioClip.Create("testSound", floatArray.Length, wavHeader.numChannels, (int)wavHeader.sampleRateInHz,false);
         audioClip.SetData(floatArray, 0);
 
         // Assign AudioClip to AudioSource

@@ -97,7 +97,7 @@ public class SingleMicrophoneCapture {
         }
 
         // Only the recorded part after the skipped start below is read; a shorter press is read whole.
-        int skipSamples = (int)((float)audioClip.frequency * 0.1);
+        int skipSamples = (int)(audioClip.frequency * 0.1);
         if (position <= skipSamples) {
             skipSamples = 0;
         }
