@@ -124,7 +124,7 @@ public class LexManager : MonoBehaviour
             using var responseStream = response.AudioStream;
             
             MemoryStream memStream = new MemoryStream();
-            response.AudioStream.CopyTo(memStream);
+            responseStream.CopyTo(memStream);
             // The reply is requested as audio/pcm and played as mono at 16000 Hz. The clip length
             // is the number of samples the converter returns.
             float[] floatFromPCM = SavWav.ByteArrayToFloatArray(memStream.ToArray(), 0);
